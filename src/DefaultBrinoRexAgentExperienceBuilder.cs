@@ -94,9 +94,8 @@ public sealed class DefaultBrinoRexAgentExperienceBuilder(IRunJournalStore journ
             builder.Append("\nFinal reply: ").Append(Truncate(finalReply!.Trim(), MaxFinalMessageLength));
         }
 
-        // Truncate appends an ellipsis after the cut, so the result can be one character longer
-        // than the cap: a 1,800-character statement comes back as 1,500 characters plus "…", 1,501
-        // in all.
+        // Truncate keeps the ellipsis inside the cap: a 1,800-character statement comes back as
+        // 1,499 characters plus "…", 1,500 in all.
         return Truncate(builder.ToString(), MaxLength);
     }
 
@@ -113,5 +112,5 @@ public sealed class DefaultBrinoRexAgentExperienceBuilder(IRunJournalStore journ
     }
 
     static string Truncate(string value, int max) =>
-        value.Length <= max ? value : value[..max] + "…";
+        value.Length <= max ? value : value[..(max - 1)] + "…";
 }

@@ -402,7 +402,7 @@ public sealed class DefaultBrinoRexModelRouter : IBrinoRexModelRouter
     /// Explicit target matching that treats equivalent provider alias ids as the same provider.
     /// </summary>
     private static bool MatchesTarget(BrinoRexModelCandidate candidate, string? providerId, string modelId)
-        => (providerId is null || NextUIAIProviderIdAliases.AreEquivalent(candidate.ProviderId, providerId))
+        => (providerId is null || BrinoRexProviderIdAliases.AreEquivalent(candidate.ProviderId, providerId))
            && string.Equals(candidate.ModelId, modelId, StringComparison.Ordinal);
 
     /// <summary>Promotes the first candidate matching the predicate to index 0; false when none matches.</summary>

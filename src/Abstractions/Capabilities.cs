@@ -1,0 +1,6 @@
+namespace BrinoRex.AI.Abstractions.Capabilities;
+
+public sealed record BrinoRexAgentAuthorizationContext(string AgentId)
+{
+    public BrinoRexAgentToolProfile? ToolProfile { get; init; }
+}
