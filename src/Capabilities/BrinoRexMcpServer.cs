@@ -52,17 +52,7 @@ public sealed class BrinoRexMcpServer
                 ["serverInfo"] = new JsonObject { ["name"] = _info.Name, ["version"] = _info.Version },
             }),
             "ping" => Result(id, new JsonObject()),
-            "tools/list" => Result(id, new JsonObject
-            {
-                ["tools"] = new JsonArray(VisibleTools(context)
-                    .Select(tool => (JsonNode)new JsonObject
-                    {
-                        ["name"] = tool.Name,
-                        ["description"] = tool.Description,
-                        ["inputSchema"] = tool.InputSchema.DeepClone(),
-                    })
-                    .ToArray()),
-            }),
+            "tools/list" => Result(id, ListTools(context)),
             "tools/call" => await CallToolAsync(id, message["params"] as JsonObject, context, cancellationToken).ConfigureAwait(false),
             _ => Error(id, -32601, $"Method not found: {method}"),
         };
@@ -77,7 +67,8 @@ public sealed class BrinoRexMcpServer
         CancellationToken cancellationToken)
     {
         var name = parameters?["name"] is JsonValue nameNode && nameNode.TryGetValue(out string? text) ? text : null;
-        var tool = name is null ? null : VisibleTools(context).FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.Ordinal));
+        var (tools, profile) = ToolSurface(context);
+        var tool = name is not null && BrinoRexAgentToolProfiles.IsAllowed(profile, name) ? tools.Find(name) : null;
         if (tool is null)
         {
             return Error(id, -32602, $"Unknown tool: {name}");
@@ -101,15 +92,32 @@ public sealed class BrinoRexMcpServer
         });
     }
 
-    private IEnumerable<IBrinoRexTool> VisibleTools(BrinoRexMcpRequestContext? context)
+    /// <summary>The session's bound tools, else the server's, and the profile that limits them.</summary>
+    private (IBrinoRexToolRegistry Tools, BrinoRexAgentToolProfile? Profile) ToolSurface(BrinoRexMcpRequestContext? context)
     {
         var surface = context?.SessionId is { } sessionId
                       && _sessions is not null
                       && _sessions.TryGetToolSurface(sessionId, out var bound)
             ? bound!
             : _tools;
-        var profile = context?.Authorization?.ToolProfile;
-        return surface.List().Where(tool => BrinoRexAgentToolProfiles.IsAllowed(profile, tool.Name));
+        return (surface, context?.Authorization?.ToolProfile);
+    }
+
+    private JsonObject ListTools(BrinoRexMcpRequestContext? context)
+    {
+        var (tools, profile) = ToolSurface(context);
+        return new JsonObject
+        {
+            ["tools"] = new JsonArray(tools.List()
+                .Where(tool => BrinoRexAgentToolProfiles.IsAllowed(profile, tool.Name))
+                .Select(tool => (JsonNode)new JsonObject
+                {
+                    ["name"] = tool.Name,
+                    ["description"] = tool.Description,
+                    ["inputSchema"] = tool.InputSchema.DeepClone(),
+                })
+                .ToArray()),
+        };
     }
 
     private static JsonObject Result(JsonNode? id, JsonObject result)
