@@ -75,16 +75,16 @@ public sealed class InMemoryBrinoRexMcpSessionScopeRegistry : IBrinoRexMcpSessio
 
     private sealed class Binding : IDisposable
     {
-        private readonly ConcurrentDictionary<string, BindingState> _scopes;
+        private readonly ConcurrentDictionary<string, BindingState> _bindings;
         private readonly string _sessionId;
-        private readonly BindingState _scope;
+        private readonly BindingState _state;
         private bool _disposed;
 
-        public Binding(ConcurrentDictionary<string, BindingState> scopes, string sessionId, BindingState scope)
+        public Binding(ConcurrentDictionary<string, BindingState> bindings, string sessionId, BindingState state)
         {
-            _scopes = scopes;
+            _bindings = bindings;
             _sessionId = sessionId;
-            _scope = scope;
+            _state = state;
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ public sealed class InMemoryBrinoRexMcpSessionScopeRegistry : IBrinoRexMcpSessio
             // Removing only the exact key and state pair means an old handle cannot drop a newer
             // binding for the same session. If the id is bound twice, disposing the first handle
             // leaves the second in place.
-            _scopes.TryRemove(new KeyValuePair<string, BindingState>(_sessionId, _scope));
+            _bindings.TryRemove(new KeyValuePair<string, BindingState>(_sessionId, _state));
         }
     }
 }
