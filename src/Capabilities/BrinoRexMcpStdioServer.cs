@@ -12,8 +12,8 @@ public sealed class BrinoRexMcpStdioServer
     /// <summary>
     /// Initializes a new <see cref="BrinoRexMcpStdioServer"/> host instance.
     /// </summary>
-    /// <param name="server">The value for <paramref name="server"/>.</param>
-    /// <param name="context">The value of type <c>BrinoRexMcpRequestContext</c>.</param>
+    /// <param name="server">The server that answers each message.</param>
+    /// <param name="context">The request context passed with every message; null for none.</param>
     public BrinoRexMcpStdioServer(BrinoRexMcpServer server, BrinoRexMcpRequestContext? context = null)
     {
         _server = server ?? throw new ArgumentNullException(nameof(server));
@@ -22,10 +22,10 @@ public sealed class BrinoRexMcpStdioServer
     /// <summary>
     /// Reads newline-delimited JSON-RPC messages from the input and writes newline-delimited responses to the output.
     /// </summary>
-    /// <param name="input">The value for <paramref name="input"/>.</param>
-    /// <param name="output">The value for <paramref name="output"/>.</param>
-    /// <param name="cancellationToken">The value for <paramref name="cancellationToken"/>.</param>
-    /// <returns>The value produced by the operation.</returns>
+    /// <param name="input">The reader the requests come from.</param>
+    /// <param name="output">The writer the responses go to.</param>
+    /// <param name="cancellationToken">Stops the loop between messages.</param>
+    /// <returns>A task that completes when the input ends or the token is cancelled.</returns>
     public async Task RunAsync(TextReader input, TextWriter output, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(input);

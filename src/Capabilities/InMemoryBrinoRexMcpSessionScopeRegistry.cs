@@ -8,12 +8,12 @@ public sealed class InMemoryBrinoRexMcpSessionScopeRegistry : IBrinoRexMcpSessio
     private readonly ConcurrentDictionary<string, BindingState> _bindings = new(StringComparer.Ordinal);
 
     /// <summary>
-    /// Executes the runtime operation associated with this member.
+    /// Binds a session id to its scope and, optionally, to the tools the session sees.
     /// </summary>
-    /// <param name="sessionId">The value for <paramref name="sessionId"/>.</param>
+    /// <param name="sessionId">The session id; surrounding white space is ignored.</param>
     /// <param name="scope">The scoped service provider.</param>
-    /// <param name="toolSurface">The value of type <c>IBrinoRexToolRegistry</c>.</param>
-    /// <returns>The value produced by the operation.</returns>
+    /// <param name="toolSurface">The session's tools; null leaves the server's own tools in use.</param>
+    /// <returns>A handle that removes this binding when disposed.</returns>
     public IDisposable Bind(string sessionId, IServiceProvider scope, IBrinoRexToolRegistry? toolSurface = null)
     {
         if (string.IsNullOrWhiteSpace(sessionId))
@@ -32,9 +32,9 @@ public sealed class InMemoryBrinoRexMcpSessionScopeRegistry : IBrinoRexMcpSessio
     }
 
     /// <summary>
-    /// Attempts to retrieve scope.
+    /// Looks up the scope bound to a session.
     /// </summary>
-    /// <param name="sessionId">The value for <paramref name="sessionId"/>.</param>
+    /// <param name="sessionId">The session id; surrounding white space is ignored.</param>
     /// <param name="scope">The scoped service provider.</param>
     /// <returns><see langword="true"/> when the requested value is available; otherwise, <see langword="false"/>.</returns>
     public bool TryGetScope(string sessionId, out IServiceProvider? scope)
@@ -52,10 +52,10 @@ public sealed class InMemoryBrinoRexMcpSessionScopeRegistry : IBrinoRexMcpSessio
     }
 
     /// <summary>
-    /// Attempts to retrieve tool surface.
+    /// Looks up the tools bound to a session.
     /// </summary>
-    /// <param name="sessionId">The value for <paramref name="sessionId"/>.</param>
-    /// <param name="toolSurface">The value of type <c>IBrinoRexToolRegistry</c>.</param>
+    /// <param name="sessionId">The session id; surrounding white space is ignored.</param>
+    /// <param name="toolSurface">The session's tools.</param>
     /// <returns><see langword="true"/> when the requested value is available; otherwise, <see langword="false"/>.</returns>
     public bool TryGetToolSurface(string sessionId, out IBrinoRexToolRegistry? toolSurface)
     {
@@ -88,7 +88,7 @@ public sealed class InMemoryBrinoRexMcpSessionScopeRegistry : IBrinoRexMcpSessio
         }
 
         /// <summary>
-        /// Releases owned resources.
+        /// Removes the binding this handle made.
         /// </summary>
         public void Dispose()
         {
