@@ -91,7 +91,7 @@ public sealed class DefaultBrinoRexAgentExperienceBuilder(IRunJournalStore journ
         {
             // The reply is cut to 1,000 characters first, which leaves room for the header and
             // tool lines under the overall cap.
-            builder.Append("\nFinal reply: ").Append(Truncate(finalReply!.Trim(), MaxFinalMessageLength));
+            builder.Append("\nFinal reply: ").Append(Truncate(finalReply.Trim(), MaxFinalMessageLength));
         }
 
         // Truncate keeps the ellipsis inside the cap: a 1,800-character statement comes back as
@@ -103,12 +103,12 @@ public sealed class DefaultBrinoRexAgentExperienceBuilder(IRunJournalStore journ
     {
         // Each bucket keeps first-seen order, skips exact (case-sensitive) duplicates and stops at
         // twelve distinct names; later names are dropped.
-        if (string.IsNullOrWhiteSpace(toolName) || bucket.Count >= MaxToolNames || bucket.Contains(toolName!))
+        if (string.IsNullOrWhiteSpace(toolName) || bucket.Count >= MaxToolNames || bucket.Contains(toolName))
         {
             return;
         }
 
-        bucket.Add(toolName!);
+        bucket.Add(toolName);
     }
 
     static string Truncate(string value, int max) =>
