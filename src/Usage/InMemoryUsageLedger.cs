@@ -78,7 +78,7 @@ public sealed class InMemoryUsageLedger : IBrinoRexUsageLedger
 
     private sealed class Bucket
     {
-        private string _key;
+        private readonly string _key;
         private readonly object _gate = new();
         private readonly HashSet<string> _runIds = new(StringComparer.Ordinal);
         private long _inputTokens;
